@@ -1,0 +1,59 @@
+using UnityEngine;
+using TMPro;
+using LitJson;
+using System.Text.RegularExpressions;
+
+public class Searchbar : MonoBehaviour
+{
+    public static Searchbar self;
+    public GameObject resboard;
+    public TMP_InputField inputField;
+    public TextMeshProUGUI hint;
+    
+    void Start()
+    {
+        self = this;
+    }
+    void Update()
+    {
+        
+    }
+    public void OnClosePress(){
+        gameObject.SetActive(false);
+    }
+
+    public void ResBoardClose(){
+        resboard.SetActive(false);
+    }
+
+    public void AddFriend(){
+        if(inputField.text == ""){
+            return;
+        }
+        JsonData json = new JsonData();
+        json["act"] = 5;
+        json["account"] = inputField.text;
+        Client.WriteMessage(json.ToJson());
+        resboard.SetActive(true);
+        hint.text = "请求发送中 ..";
+    }
+
+    public void AddRoom(){
+        if(inputField.text == ""){
+            return;
+        }
+        //检查只能为数字
+        Regex regex = new Regex(@"^[0-9]*$");
+        if(!regex.IsMatch(inputField.text)){
+            resboard.SetActive(true);
+            hint.text = "群号只能为数字";
+            return;
+        }
+        JsonData json = new JsonData();
+        json["act"] = 17;
+        json["rid"] = int.Parse(inputField.text);
+        Client.WriteMessage(json.ToJson());
+        resboard.SetActive(true);
+        hint.text = "请求发送中 ..";
+    }
+}
