@@ -49,7 +49,7 @@ public class Client : MonoBehaviour
             DontDestroyOnLoad(gameObject);
             taskpool = new Queue<JsonData>();
             isSignin = false;
-            client = new TcpClient("203.0.113.10", 8011);
+            client = new TcpClient(Environment.GetEnvironmentVariable("CHAT_SERVER") ?? "203.0.113.10", 8011);
             recvThread = new Thread(new ThreadStart(MainReceive));
             // If Connect fails, no reading starts, and ConAlert sees isConnect false and offers a
             // reconnect.
