@@ -311,7 +311,7 @@ public class Client : MonoBehaviour
         }
         else if(userData["memberList"].ContainsKey(((int)json["rid"]).ToString()))
         {
-            userData["memberList"][((int)json["rid"]).ToString()].Add(JsonMapper.ToObject("[" + ((int)json["uid"]).ToString() + "," + Const.Getname((int)json["uid"]) + "]"));
+            userData["memberList"][((int)json["rid"]).ToString()].Add(JsonMapper.ToObject(JsonMapper.ToJson(new object[] { (int)json["uid"], Const.Getname((int)json["uid"]) })));
             if (Const.Getname((int)json["uid"]) == "")
                 GetName((int)json["uid"]);
             ChatView.self.AddMembers((int)json["rid"], (int)json["uid"], Const.Getname((int)json["uid"]));

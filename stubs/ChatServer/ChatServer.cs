@@ -36,7 +36,7 @@ public class ChatServer
 
     readonly List<User> users = new List<User>();
     readonly Dictionary<int, Room> rooms = new Dictionary<int, Room>();
-    readonly TcpListener listener;
+    TcpListener listener;
     readonly List<Socket> conns = new List<Socket>();
     long lastTick;
 
@@ -56,9 +56,16 @@ public class ChatServer
             SignUp(u[0].ToString(), u[1].ToString(), u[2].ToString());
         foreach (JsonData r in seed["rooms"])
             rooms[(int)r[0]] = new Room { id = (int)r[0], name = r[1].ToString(), members = { users.First(u => u.account == r[2].ToString()).id } };
+        Listen(port);
+    }
+
+    /// <summary>Starts listening; the state stays across Stop and Listen, as a stored one would.</summary>
+    public void Listen(int port)
+    {
         listener = new TcpListener(IPAddress.Loopback, port);
         listener.Start();
-        new Thread(Accept) { IsBackground = true }.Start();
+        TcpListener current = listener;
+        new Thread(() => Accept(current)) { IsBackground = true }.Start();
     }
 
     /// <summary>Stops listening and drops every connection.</summary>
@@ -69,7 +76,7 @@ public class ChatServer
             conns.ForEach(c => c.Close());
     }
 
-    void Accept()
+    void Accept(TcpListener listener)
     {
         try
         {
