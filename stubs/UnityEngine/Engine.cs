@@ -247,7 +247,7 @@ namespace UnityEngine
                 b.started = true;
                 Call(b, "Start");
             }
-            foreach (MonoBehaviour b in list.Where(b => b.started && b.gameObject.activeInHierarchy))
+            foreach (MonoBehaviour b in list.Where(b => b.started && b.gameObject.activeInHierarchy && !destroyed.Contains(b.gameObject)))
                 Call(b, "Update");
             foreach (var due in invokes.Where(i => i.due <= DateTime.Now).ToList())
             {
