@@ -164,14 +164,14 @@ public class JobTests
         string a = NewUser(), b = NewUser();
         JoinRoom(a);
         JoinRoom(b);
-        using (var member = new Peer(b))
-        {
-            member.Send(new { act = 9, id = 1, text = "while you were out", name = "Name" + b });
-            member.Expect(ACT_CHATR);
-        }
+        using var member = new Peer(b);
+        member.Send(new { act = 9, id = 1, text = "while you were out", name = "Name" + b });
+        member.Expect(ACT_CHATR);
         SignIn(a);
         Until(() => Siderbar.self.rooms[1].text.text.EndsWith(" : while you were out"));
         Assert.True(Siderbar.self.rooms[1].hint.activeSelf);
+        member.Send(new { act = 9, id = 1, text = "live", name = "Name" + b });
+        Until(() => Siderbar.self.rooms[1].text.text == "live");
         int logged = Const.GetRoomChatLogByID(1).Count;
         SignIn(a);
         Open(Siderbar.self.rooms[1]);
