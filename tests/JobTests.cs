@@ -286,16 +286,16 @@ public class JobTests
         Befriend(a, b);
         SignIn(a);
         Open(Siderbar.self.friends.Values.Single());
-        ChatView.self.viewField.transform.sizeDelta = new Vector2(600, 1000);
+        Run("set viewField 600 1000");
         Run("type ChatView/input a long line");
         Run("click ChatView/btn_send");
-        var bubble = ChatView.self.viewField.transform.GetChild(0).GetComponent<OneChat>();
-        bubble.bubbleRect.sizeDelta = new Vector2(580, 40);
+        Run("set bubble 580 40");
         PlayerLoop.Frame();
-        Assert.Equal(new Vector2(500, 40), bubble.bubbleRect.sizeDelta);
+        var bubble = ChatView.self.viewField.transform.GetChild(0).GetComponent<OneChat>();
+        Assert.Contains("bubble size 500x40", Run("show"));
         Assert.Equal(80, bubble.selfRect.sizeDelta.y);
         Assert.Equal(ContentSizeFitter.FitMode.Unconstrained, bubble.contentSizeFitter.horizontalFit);
-        Until(() => ChatView.self.viewField.transform.localPosition.y == 600);
+        Until(() => Run("show").Contains("viewField size 600x1000 y 600"));
     }
 
     [Fact]

@@ -2,7 +2,8 @@
  * Stand-in for the host's part of Unity, the player and the scene files: builds the client's
  * scenes in code (0 sign-in, 1 main screen, 2 samples), sets the fields the scripts read and binds
  * every button and toggle to its handler, runs frames in real time and, between frames, takes
- * commands from standard input: show, type, click, hover, leave, set, wait, quit.
+ * commands from standard input: show, type, click, hover, leave, set, wait, quit. Nothing is laid
+ * out: sizes are the scene's, or what `set` gives.
  */
 using System;
 using System.Collections.Concurrent;
@@ -35,7 +36,8 @@ public static class Player
             {
                 if (line.Trim() == "quit")
                     break;
-                Console.Write(Execute(line));
+                try { Console.Write(Execute(line)); }
+                catch (Exception e) { Console.WriteLine(e.Message); }
             }
         }
         Environment.Exit(0);
@@ -68,7 +70,7 @@ public static class Player
                 return "";
         }
         if (go == null)
-            return $"no such object on screen: {line}\n";
+            return words.Length > 1 ? $"no such object on screen: {line}\n" : Help;
         switch (words[0])
         {
             case "click":
@@ -92,14 +94,19 @@ public static class Player
                     PlayerLoop.Call(b, words[0] == "hover" ? "OnMouseEnter" : "OnMouseExit");
                 return "";
             case "set":
-                if (go.GetComponent<TMP_Dropdown>() is TMP_Dropdown dropdown)
+                string[] size = rest.Split(' ');
+                if (size.Length == 2)
+                    go.transform.sizeDelta = new Vector2(float.Parse(size[0]), float.Parse(size[1]));
+                else if (go.GetComponent<TMP_Dropdown>() is TMP_Dropdown dropdown)
                     dropdown.value = int.Parse(rest);
                 else
                     go.GetComponent<Image>().fillAmount = float.Parse(rest);
                 return "";
         }
-        return "commands: show, type <object> <text>, click <object>, hover <object>, leave <object>, set <object> <value>, wait <seconds>, quit\n";
+        return Help;
     }
+
+    const string Help = "commands: show, type <object> <text>, click <object>, hover <object>, leave <object>, set <object> <value or width height>, wait <seconds>, quit\n";
 
     /// <summary>An object on screen by its number in show, or by its name or the end of its path.</summary>
     public static GameObject Find(string target)
@@ -125,6 +132,8 @@ public static class Player
 
     static string Describe(GameObject go) => string.Concat(go.components.Select(c => c switch
     {
+        RectTransform r => (r.rect.width + r.rect.height > 0 ? $" size {r.rect.width}x{r.rect.height}" : "")
+            + (r.localPosition.y != 0 ? $" y {r.localPosition.y}" : ""),
         Text t => $" \"{t.text}\"",
         Image i => $" image{i.color}" + (i.fillAmount < 1 ? $" fill {i.fillAmount}" : ""),
         TMP_InputField f => $" [input \"{f.text}\"]",
