@@ -76,6 +76,7 @@ public class ChatServer
             conns.ForEach(c => c.Close());
     }
 
+    /// <summary>Accepts until the listener stops.</summary>
     void Accept(TcpListener listener)
     {
         try
@@ -88,7 +89,7 @@ public class ChatServer
                 new Thread(() => Serve(conn)) { IsBackground = true }.Start();
             }
         }
-        catch (SocketException) { }
+        catch (Exception) { }
     }
 
     void Serve(Socket conn)
