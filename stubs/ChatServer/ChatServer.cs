@@ -117,8 +117,7 @@ public class ChatServer
             if (user != null)
             {
                 user.conn = null;
-                foreach (User f in Online().Where(f => user.friends.Contains(f.id)))
-                    Send(f, new { act = (int)A.ACT_FRISTATE, id = user.id, state = (int)Const.UserState.OFFLINE });
+                SendStateToFriends(user, Const.UserState.OFFLINE);
                 SendOnlineCount();
             }
         }
@@ -152,15 +151,24 @@ public class ChatServer
     /// <summary>Sends now when the user is online, else at the user's next sign-in.</summary>
     void SendOrHold(User user, object message)
     {
-        if (user.conn != null)
-            Send(user.conn, message);
-        else
+        if (user.conn == null)
             user.held.Add(message);
+        Send(user, message);
+    }
+
+    void SendStateToFriends(User user, Const.UserState state)
+    {
+        foreach (User f in Online().Where(f => user.friends.Contains(f.id)))
+            Send(f, new { act = (int)A.ACT_FRISTATE, id = user.id, state = (int)state });
     }
 
     IEnumerable<User> Online() => users.Where(u => u.conn != null);
     User ById(int id) => users.FirstOrDefault(u => u.id == id);
-    void SendOnlineCount() => Online().ToList().ForEach(u => Send(u, new { act = (int)A.ACT_ONLINECNT, cnt = Online().Count() }));
+    void SendOnlineCount()
+    {
+        var online = Online().ToList();
+        online.ForEach(u => Send(u, new { act = (int)A.ACT_ONLINECNT, cnt = online.Count }));
+    }
 
     string Now()
     {
@@ -200,8 +208,7 @@ public class ChatServer
                     friList = friList.Count > 0 ? friList : null, roomList = roomList.Count > 0 ? roomList : null });
                 foreach (int f in me.friends)
                     Send(conn, new { act = (int)A.ACT_FRISTATE, id = f, state = (int)(ById(f).conn != null ? Const.UserState.ONLINE : Const.UserState.OFFLINE) });
-                foreach (User f in Online().Where(f => me.friends.Contains(f.id) && f != me))
-                    Send(f, new { act = (int)A.ACT_FRISTATE, id = me.id, state = (int)Const.UserState.ONLINE });
+                SendStateToFriends(me, Const.UserState.ONLINE);
                 SendOnlineCount();
                 me.held.ForEach(m => Send(conn, m));
                 me.held.Clear();
