@@ -108,6 +108,7 @@ public class ChatView : MonoBehaviour
         if(rid != id){
             return;
         }
+        InformationBox.self.isAdmin = false;
         for(int i = 0;i < Client.userData["memberList"][rid.ToString()].Count;i++){
             Member mb = Instantiate(member,memberContent.transform).GetComponent<Member>();
             mb.id = (int)Client.userData["memberList"][rid.ToString()][i][0];

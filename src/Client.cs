@@ -59,6 +59,7 @@ public class Client : MonoBehaviour
         }
         else
         {
+            enabled = false;
             Destroy(gameObject);
         }
     }
@@ -484,8 +485,8 @@ public class Client : MonoBehaviour
     // 子线程接收数据，存储
     void MainReceive()
     {
-        // The buffer is reused for every message; each message is parsed into its own JsonData
-        // before the next read. The loop ends only on a disconnect result and leaves isConnect
+        // The buffer is reused for every message that fits it; each message is parsed into its
+        // own JsonData before the next read. The loop ends only on a disconnect result and leaves isConnect
         // false; invalid messages are skipped.
         byte[] buffer = new byte[65535];
         print("do recv");
@@ -525,13 +526,15 @@ public class Client : MonoBehaviour
         }
         len = System.Net.IPAddress.NetworkToHostOrder(BitConverter.ToInt32(buffer, 0));
         print("len :" + len);
-        // A length of zero, or one over 65523 (the buffer minus the header), drops the message
-        // without reading its body.
-        if (len <= 0 || len > buffer.Length - 12)
+        // A length of zero drops the message; a body over 65523 bytes (the buffer minus the header)
+        // is read into a buffer of its own size, so the next header is read where it starts.
+        if (len <= 0)
         {
             print("len is illegal !");
             return 1;
         }
+        if (len > buffer.Length - 12)
+            buffer = new byte[len + 12];
         printHead(buffer);
         ret = client.Read(buffer, 12, len);
         if (ret == -1)

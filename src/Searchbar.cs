@@ -44,14 +44,15 @@ public class Searchbar : MonoBehaviour
         }
         //检查只能为数字
         Regex regex = new Regex(@"^[0-9]*$");
-        if(!regex.IsMatch(inputField.text)){
+        int rid;
+        if(!regex.IsMatch(inputField.text) || !int.TryParse(inputField.text, out rid)){
             resboard.SetActive(true);
             hint.text = "群号只能为数字";
             return;
         }
         JsonData json = new JsonData();
         json["act"] = 17;
-        json["rid"] = int.Parse(inputField.text);
+        json["rid"] = rid;
         Client.WriteMessage(json.ToJson());
         resboard.SetActive(true);
         hint.text = "请求发送中 ..";

@@ -60,7 +60,7 @@ public class Signin : MonoBehaviour
 				return;
 			}
 		}
-		else{
+		else if(!IsInvoking("EnableBtn")){
 			btn_signin.interactable = true;
 		}
 	}

@@ -79,7 +79,7 @@ public class Signup : MonoBehaviour
 				return;
 			}
 		}
-		else{
+		else if(!IsInvoking("EnableBtn")){
 			btn_signup.interactable = true;
 		}
 	}

@@ -136,8 +136,8 @@ public class Peer : IDisposable
 
     public void Send(object message) => socket.Send(Frame(JsonMapper.ToJson(message)));
 
-    public static byte[] Frame(string body, int length = -1) =>
-        BitConverter.GetBytes(IPAddress.HostToNetworkOrder(length < 0 ? Encoding.UTF8.GetByteCount(body) : length))
+    public static byte[] Frame(string body) =>
+        BitConverter.GetBytes(IPAddress.HostToNetworkOrder(Encoding.UTF8.GetByteCount(body)))
             .Concat(new byte[8]).Concat(Encoding.UTF8.GetBytes(body)).ToArray();
 
     /// <summary>The next message of that act, skipping others.</summary>

@@ -44,6 +44,7 @@ public class JobTests
         Assert.Equal(account, Player.Find("Signin/account").GetComponent<TMP_InputField>().text);
         Assert.Equal("password1", Player.Find("Signin/password").GetComponent<TMP_InputField>().text);
         Run("click btn_register");
+        Until(() => Player.Find("btn_signup").GetComponent<Button>().interactable);
         Run("click btn_signup");
         Until(() => Shown("Alert_Signup"));
         Run("click Alert_Signup/btn_ok");
@@ -65,6 +66,7 @@ public class JobTests
         Run("click remember");
         Assert.Equal(1, PlayerPrefs.GetInt("save_remember", 0));
         Run("type Signin/password password1");
+        Until(() => Player.Find("btn_signin").GetComponent<Button>().interactable);
         Run("click btn_signin");
         Until(() => Text("Menu/uname") == "Name" + account);
         Assert.Equal("password1", PlayerPrefs.GetString("save_password", ""));
@@ -217,9 +219,16 @@ public class JobTests
     }
 
     [Fact]
-    public void AdminAcceptsJoinAndSeesNewMemberOrRefuses()
+    public void AdminAcceptsJoinOrRefusesAndMayRemoveOnlyInOwnRoom()
     {
         string b = NewUser(), c = NewUser();
+        using (Peer me = new Peer("admin", "admin1234"), owner = new Peer("owner"))
+        {
+            me.Send(new { act = 17, rid = 2 });
+            owner.Expect(ACT_ADDRA);
+            owner.Send(new { act = 18, uid = me.id, rid = 2 });
+            me.Expect(ACT_ADDRB);
+        }
         SignIn("admin", "admin1234");
         Open(Siderbar.self.rooms[1]);
         Until(() => ChatView.self.memberContent.transform.childCount > 0);
@@ -230,11 +239,19 @@ public class JobTests
         Run("click Request/btn_accept");
         joiner.Expect(ACT_ADDRB);
         Until(() => Texts<Member>(ChatView.self.memberContent, m => m.uname).Contains("Name" + b));
+        Click(ChatView.self.memberContent.transform.children.Last().gameObject);
+        Until(() => Text("InformationBox/account") == b);
+        Assert.True(Shown("btn_remove"));
         refused.Send(new { act = 17, rid = 1 });
         Until(() => Shown("Request/btn_refuse"));
         Run("click Request/btn_refuse");
         Assert.False(Shown("Request"));
         Assert.Equal(0, Const.GetRequest()["room"].Count);
+        Open(Siderbar.self.rooms[2]);
+        Until(() => Texts<Member>(ChatView.self.memberContent, m => m.uname).SequenceEqual(new[] { "Owner", "Admin" }));
+        Click(ChatView.self.memberContent.transform.GetChild(0).gameObject);
+        Until(() => Text("InformationBox/account") == "owner");
+        Assert.False(Shown("btn_remove"));
     }
 
     [Fact]

@@ -58,7 +58,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void ReceiveDropsBadLengthAndBadJsonAndReadsOn()
+    public void ReceiveDropsBadLengthAndBadJsonAndReadsALongBody()
     {
         ToSignin();
         server.Stop();
@@ -69,8 +69,8 @@ public class RuleTests
         Until(fake.Pending);
         using (Socket conn = fake.AcceptSocket())
         {
-            conn.Send(Peer.Frame("", 70000).Concat(Peer.Frame("", 0)).Concat(Peer.Frame("{bad json"))
-                .Concat(Peer.Frame("{\"act\":4,\"state\":false}")).ToArray());
+            conn.Send(Peer.Frame("").Concat(Peer.Frame("{bad json"))
+                .Concat(Peer.Frame("{\"act\":4,\"state\":false,\"pad\":\"" + new string('x', 70000) + "\"}")).ToArray());
             Until(() => Shown("Alert_Singin"));
             Assert.True(Client.isConnect);
         }

@@ -186,7 +186,10 @@ namespace UnityEngine
         public Rect rect => new Rect(0, 0, sizeDelta.x, sizeDelta.y);
     }
 
-    public class Behaviour : Component { }
+    public class Behaviour : Component
+    {
+        public bool enabled = true;
+    }
 
     public class MonoBehaviour : Behaviour
     {
@@ -196,6 +199,8 @@ namespace UnityEngine
 
         public void Invoke(string methodName, float time) =>
             PlayerLoop.invokes.Add((this, methodName, DateTime.Now.AddSeconds(time)));
+
+        public bool IsInvoking(string methodName) => PlayerLoop.invokes.Any(i => i.target == this && i.method == methodName);
     }
 
     public class CanvasGroup : Component
@@ -247,7 +252,7 @@ namespace UnityEngine
                 b.started = true;
                 Call(b, "Start");
             }
-            foreach (MonoBehaviour b in list.Where(b => b.started && b.gameObject.activeInHierarchy && !destroyed.Contains(b.gameObject)))
+            foreach (MonoBehaviour b in list.Where(b => b.started && b.enabled && b.gameObject.activeInHierarchy))
                 Call(b, "Update");
             foreach (var due in invokes.Where(i => i.due <= DateTime.Now).ToList())
             {
