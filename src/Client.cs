@@ -486,8 +486,8 @@ public class Client : MonoBehaviour
     void MainReceive()
     {
         // The buffer is reused for every message that fits it; each message is parsed into its
-        // own JsonData before the next read. The loop ends only on a disconnect result and leaves isConnect
-        // false; invalid messages are skipped.
+        // own JsonData before the next read. The loop ends only on a disconnect result and leaves
+        // isConnect false; invalid messages are skipped.
         byte[] buffer = new byte[65535];
         print("do recv");
         while (true)

@@ -92,12 +92,13 @@ public static class App
         pa.Expect(Const.Act.ACT_ADDFB);
     }
 
-    public static void JoinRoom(string account)
+    public static void JoinRoom(string account, string password = "password1", int rid = 1,
+        string owner = "admin", string ownerPassword = "admin1234")
     {
-        using Peer peer = new Peer(account), admin = new Peer("admin", "admin1234");
-        peer.Send(new { act = 17, rid = 1 });
+        using Peer peer = new Peer(account, password), admin = new Peer(owner, ownerPassword);
+        peer.Send(new { act = 17, rid });
         admin.Expect(Const.Act.ACT_ADDRA);
-        admin.Send(new { act = 18, uid = peer.id, rid = 1 });
+        admin.Send(new { act = 18, uid = peer.id, rid });
         peer.Expect(Const.Act.ACT_ADDRB);
     }
 }

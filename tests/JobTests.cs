@@ -222,13 +222,7 @@ public class JobTests
     public void AdminAcceptsJoinOrRefusesAndMayRemoveOnlyInOwnRoom()
     {
         string b = NewUser(), c = NewUser();
-        using (Peer me = new Peer("admin", "admin1234"), owner = new Peer("owner"))
-        {
-            me.Send(new { act = 17, rid = 2 });
-            owner.Expect(ACT_ADDRA);
-            owner.Send(new { act = 18, uid = me.id, rid = 2 });
-            me.Expect(ACT_ADDRB);
-        }
+        JoinRoom("admin", "admin1234", 2, "owner", "password1");
         SignIn("admin", "admin1234");
         Open(Siderbar.self.rooms[1]);
         Until(() => ChatView.self.memberContent.transform.childCount > 0);
