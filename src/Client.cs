@@ -89,10 +89,10 @@ public class Client : MonoBehaviour
             switch((Const.Act)(int)json["act"])
             {
                 case Const.Act.ACT_ACKSIGNUP:
-                    ACKSginup(ref json);
+                    ACKSignup(ref json);
                     break;
                 case Const.Act.ACT_ACKSIGNIN:
-                    ACKSginin(ref json);
+                    ACKSignin(ref json);
                     break;
                 case Const.Act.ACT_ADDFA:
                     AddFriendA(ref json);
@@ -165,7 +165,7 @@ public class Client : MonoBehaviour
         WriteMessage(json.ToJson());
     }
 
-    void ACKSginin(ref JsonData json)
+    void ACKSignin(ref JsonData json)
     {
         // On success the whole reply becomes userData. Null friend and room maps are replaced with
         // empty objects, so later inserts and key loops work.
@@ -197,7 +197,7 @@ public class Client : MonoBehaviour
         }
     }
 
-    void ACKSginup(ref JsonData json)
+    void ACKSignup(ref JsonData json)
     {
         if ((bool)json["state"])
         {
@@ -360,7 +360,7 @@ public class Client : MonoBehaviour
         }
     }
 
-    public static void memset(byte[] target, byte[] source, int offset, int size)
+    public static void memcpy(byte[] target, byte[] source, int offset, int size)
     {
         // Copies up to size bytes of source into target from offset, clamped so it stays inside
         // both arrays. For example, a 4-byte source with size 12 and offset 0 copies 4 bytes.
@@ -421,8 +421,8 @@ public class Client : MonoBehaviour
         print("write : " + json);
         // Only the four bytes of the big-endian length are copied. For example, {"act":1} is 9
         // bytes, giving the header 00 00 00 09 and 21 bytes sent.
-        memset(buffer, BitConverter.GetBytes(IPAddress.HostToNetworkOrder(length)), 0, 12);
-        memset(buffer, Encoding.UTF8.GetBytes(json), 12, length);
+        memcpy(buffer, BitConverter.GetBytes(IPAddress.HostToNetworkOrder(length)), 0, 12);
+        memcpy(buffer, Encoding.UTF8.GetBytes(json), 12, length);
         // The write result also drives isConnect, so a failed send triggers the reconnect prompt.
         bool ret = client.Write(buffer, length + 12);
         if (ret == false)

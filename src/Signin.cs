@@ -14,7 +14,7 @@ public class Signin : MonoBehaviour
 	public Toggle remember;
 
     private Regex regex;
-    private bool isLeagal;
+    private bool isLegal;
     void Start()
     {
         self = this;
@@ -34,14 +34,14 @@ public class Signin : MonoBehaviour
     }
 
 	void UpdateUI(){
-		isLeagal = true;
+		isLegal = true;
         if (account.text.Length * password.text.Length == 0 || account.text.Length > 20 || !regex.IsMatch(password.text) || !regex.IsMatch(account.text))
 		{
-			isLeagal = false;
+			isLegal = false;
 		}
 		alerta.gameObject.SetActive(false);
 		alertb.gameObject.SetActive(false);
-		if(!isLeagal){
+		if(!isLegal){
 			btn_signin.interactable = false;
 			if (account.text.Length > 20)
 			{

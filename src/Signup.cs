@@ -15,7 +15,7 @@ public class Signup : MonoBehaviour
     public GameObject signinForm, alertform;
 
     private Regex regex;
-    private bool isLeagal;
+    private bool isLegal;
     void Start()
     {
         self = this;
@@ -28,12 +28,12 @@ public class Signup : MonoBehaviour
 
     void Update()
     {
-		isLeagal = true;
+		isLegal = true;
         if(account.text.Length * password.text.Length * nickname.text.Length == 0
         || account.text.Length > 20
         || password.text.Length < 8 || password.text.Length > 20 || nickname.text.Length > 15
         || !regex.IsMatch(password.text) || !regex.IsMatch(account.text) ){
-            isLeagal = false;
+            isLegal = false;
         }
         UpdateUI();
 	}
@@ -42,7 +42,7 @@ public class Signup : MonoBehaviour
 		alerta.gameObject.SetActive(false);
 		alertb.gameObject.SetActive(false);
         alertc.gameObject.SetActive(false);
-        if (!isLeagal)
+        if (!isLegal)
         {
             btn_signup.interactable = false;
             if (account.text.Length > 20)
