@@ -26,7 +26,7 @@ public class Request : MonoBehaviour
         if(!isRoom){
             json["fri"].Remove(uid.ToString());
             JsonData json1 = new JsonData();
-            json1["act"] = 6;
+            json1["act"] = (int)Const.Act.ACT_ADDFB;
             json1["id"] = uid;
             Client.WriteMessage(json1.ToJson());
             //由于某种玄学原因，有时会导致不能看到添加的好友，所以进行两手检查
@@ -42,7 +42,7 @@ public class Request : MonoBehaviour
                 }
             }
             JsonData json1 = new JsonData();
-            json1["act"] = 18;
+            json1["act"] = (int)Const.Act.ACT_ADDRB;
             json1["uid"] = uid;
             json1["rid"] = rid;
             Client.WriteMessage(json1.ToJson());

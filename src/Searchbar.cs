@@ -31,7 +31,7 @@ public class Searchbar : MonoBehaviour
             return;
         }
         JsonData json = new JsonData();
-        json["act"] = 5;
+        json["act"] = (int)Const.Act.ACT_ADDFA;
         json["account"] = inputField.text;
         Client.WriteMessage(json.ToJson());
         resboard.SetActive(true);
@@ -51,7 +51,7 @@ public class Searchbar : MonoBehaviour
             return;
         }
         JsonData json = new JsonData();
-        json["act"] = 17;
+        json["act"] = (int)Const.Act.ACT_ADDRA;
         json["rid"] = rid;
         Client.WriteMessage(json.ToJson());
         resboard.SetActive(true);

@@ -72,7 +72,7 @@ public class Signin : MonoBehaviour
 
 	public void OnSigninPress(){
         JsonData json = new JsonData();
-        json["act"] = 1;
+        json["act"] = (int)Const.Act.ACT_SIGNIN;
         json["account"] = account.text;
         json["password"] = password.text;
         Client.WriteMessage(json.ToJson());

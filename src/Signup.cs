@@ -91,7 +91,7 @@ public class Signup : MonoBehaviour
 
     public void OnSignupPress(){
         JsonData json = new JsonData();
-        json["act"] = 0;
+        json["act"] = (int)Const.Act.ACT_SIGNUP;
         json["account"] = account.text;
         json["name"] = nickname.text;
         json["password"] = password.text;
