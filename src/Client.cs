@@ -548,7 +548,7 @@ public class Client : MonoBehaviour
         try
         {
             // Malformed JSON is reported as an invalid message, so the loop keeps reading.
-            json = (JsonData)JsonMapper.ToObject(Encoding.UTF8.GetString(buffer, 12, len));
+            json = JsonMapper.ToObject(Encoding.UTF8.GetString(buffer, 12, len));
         }catch(JsonException)
         {
             print("json error!");

@@ -14,8 +14,6 @@ public class ConAlert : MonoBehaviour
     public CanvasGroup signup;
     public GameObject box;
 
-    private readonly byte[] beat = new byte[12];
-
     public static ConAlert self;
 
     void Start()
